@@ -446,19 +446,17 @@ namespace Dynamics.AX.Application
 			[global::System.Diagnostics.DebuggerHidden]
 			public static void callNextMain(LACCustomScript_LACTestFlowDuplicateFix instance, Args arg0)
 			{
-				Stack<int> list = LACCustomScript_LACTestFlowDuplicateFix.getMainChainState();
-				var _stateCtrl = list;
+				Stack<int> chainState = LACCustomScript_LACTestFlowDuplicateFix.getMainChainState();
 
-				if (_stateCtrl != null && mainList != null && _stateCtrl.Count != 0)
+				if (chainState != null && mainList != null && chainState.Count != 0)
 				{
 					// The top of the stack is the position of the next extension to call. It is
 					// advanced before the call so that the extension's own next call moves on to
 					// the one after it.
-					var index = _stateCtrl.Peek();
+					var index = chainState.Peek();
 
 					if (index < mainList.Count)
 					{
-						var chainState = _stateCtrl;
 						chainState.Pop();
 						chainState.Push(index + 1);
 
