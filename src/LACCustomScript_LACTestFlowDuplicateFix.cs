@@ -217,7 +217,7 @@ namespace Dynamics.AX.Application
 								{
 									object[] flowKeys = new object[2];
 									// Keys are packed into the container as [company, flow Id].
-									// The reads at 216 and 245 take position 1 as the company and
+									// The reads of both sets below take position 1 as the company and
 									// position 2 as the Id, so both sides must keep this order.
 									PredefinedFunctions.AddToContainer(PredefinedFunctions.ContainerPack(duplicateFlow.Id), 1, flowKeys);
 									PredefinedFunctions.AddToContainer(PredefinedFunctions.ContainerPack(((Common)duplicateFlow).dataAreaId), 0, flowKeys);
