@@ -135,7 +135,7 @@ namespace Dynamics.AX.Application
 							LACTestFlow recordOfId = new LACTestFlow();
 							// The lookup is cross-company because the new Id must not clash with a
 							// flow in any company, not only the current one.
-							Common.CrossCompany((object[])null, 1);
+							Common.CrossCompany(null, 1);
 							((Common)recordOfId).Find(recordOfId.__tablehandle());
 
 							FieldList idFields = new FieldList();
@@ -143,7 +143,7 @@ namespace Dynamics.AX.Application
 							((Common)recordOfId).AggregationList(idFields);
 
 							((Common)recordOfId).FirstOnly();
-							PredefinedFunctions.Where((exprNode)PredefinedFunctions.newBinNode((exprNode)PredefinedFunctions.newFieldExpr((Common)recordOfId, LACTestFlow.__k_Id_ID), (exprNode)new valueNode(newFlowId), 18), (Common)recordOfId);
+							PredefinedFunctions.Where(PredefinedFunctions.newBinNode(PredefinedFunctions.newFieldExpr(recordOfId, LACTestFlow.__k_Id_ID), new valueNode(newFlowId), 18), recordOfId);
 							((Common)recordOfId).EndFind();
 
 							if (((Common)recordOfId).RecId == 0L)
@@ -164,7 +164,7 @@ namespace Dynamics.AX.Application
 					companyId = PredefinedFunctions.GetNullString();
 					flowId = PredefinedFunctions.GetNullString();
 
-					Common.CrossCompany((object[])null, 1);
+					Common.CrossCompany(null, 1);
 					((Common)testFlow).Search(testFlow.__tablehandle());
 					FieldList aggregateFields = new FieldList();
 					int recIdFieldId = PredefinedFunctions.Fieldname2id(testFlow.__tablehandle(), @"RecId");
@@ -187,27 +187,27 @@ namespace Dynamics.AX.Application
 							// over between different Ids.
 							int flowsWithItems = 0;
 							LACTestFlow duplicateFlow = new LACTestFlow();
-							Common.CrossCompany((object[])null, 1);
+							Common.CrossCompany(null, 1);
 							((Common)duplicateFlow).Search(duplicateFlow.__tablehandle());
-							binNode sameIdNode = PredefinedFunctions.newBinNode((exprNode)PredefinedFunctions.newFieldExpr((Common)duplicateFlow, LACTestFlow.__k_Id_ID), (exprNode)new valueNode(testFlow.Id), 18);
-							PredefinedFunctions.Where((exprNode)PredefinedFunctions.newBinNode((exprNode)sameIdNode, (exprNode)PredefinedFunctions.newBinNode((exprNode)PredefinedFunctions.newFieldExpr((Common)duplicateFlow, PredefinedFunctions.Fieldname2id(duplicateFlow.__tablehandle(), @"DataAreaId")), (exprNode)new valueNode(@"dat"), 19), 13), (Common)duplicateFlow);
+							binNode sameIdNode = PredefinedFunctions.newBinNode(PredefinedFunctions.newFieldExpr(duplicateFlow, LACTestFlow.__k_Id_ID), new valueNode(testFlow.Id), 18);
+							PredefinedFunctions.Where(PredefinedFunctions.newBinNode(sameIdNode, PredefinedFunctions.newBinNode(PredefinedFunctions.newFieldExpr(duplicateFlow, PredefinedFunctions.Fieldname2id(duplicateFlow.__tablehandle(), @"DataAreaId")), new valueNode(@"dat"), 19), 13), duplicateFlow);
 
 							// Cross-company enumeration of every row sharing the duplicated Id.
 							// The DataAreaId condition applies to each company's copy.
 							while (((Common)duplicateFlow).NextRec())
 							{
 								LACTestFlowItem flowItem = new LACTestFlowItem();
-								Common.CrossCompany((object[])null, 1);
+								Common.CrossCompany(null, 1);
 								((Common)flowItem).Find(flowItem.__tablehandle());
 								FieldList itemFields = new FieldList();
 								itemFields.Add(PredefinedFunctions.Fieldname2id(flowItem.__tablehandle(), @"RecId"), 0);
 								((Common)flowItem).AggregationList(itemFields);
 								((Common)flowItem).FirstOnly();
-								binNode sameFlowNode = PredefinedFunctions.newBinNode((exprNode)PredefinedFunctions.newFieldExpr((Common)flowItem, LACTestFlowItem.__k_FlowId_ID), (exprNode)new valueNode(duplicateFlow.Id), 18);
+								binNode sameFlowNode = PredefinedFunctions.newBinNode(PredefinedFunctions.newFieldExpr(flowItem, LACTestFlowItem.__k_FlowId_ID), new valueNode(duplicateFlow.Id), 18);
 								// Items are matched on both the flow Id and the copy's own
 								// company, so an item belonging to a same-named flow in another
 								// company does not mark this copy as in use.
-								PredefinedFunctions.Where((exprNode)PredefinedFunctions.newBinNode((exprNode)sameFlowNode, (exprNode)PredefinedFunctions.newBinNode((exprNode)PredefinedFunctions.newFieldExpr((Common)flowItem, PredefinedFunctions.Fieldname2id(flowItem.__tablehandle(), @"DataAreaId")), (exprNode)new valueNode(((Common)duplicateFlow).dataAreaId), 18), 13), (Common)flowItem);
+								PredefinedFunctions.Where(PredefinedFunctions.newBinNode(sameFlowNode, PredefinedFunctions.newBinNode(PredefinedFunctions.newFieldExpr(flowItem, PredefinedFunctions.Fieldname2id(flowItem.__tablehandle(), @"DataAreaId")), new valueNode(duplicateFlow.dataAreaId), 18), 13), flowItem);
 								((Common)flowItem).EndFind();
 
 								// A RecId of 0 after a firstOnly find means no item exists, so
@@ -263,7 +263,7 @@ namespace Dynamics.AX.Application
 								LACTestFlow flowToDelete = new LACTestFlow();
 								PredefinedFunctions.ttsbegin();
 								((Common)flowToDelete).Find(flowToDelete.__tablehandle());
-								PredefinedFunctions.Where((exprNode)PredefinedFunctions.newBinNode((exprNode)PredefinedFunctions.newFieldExpr((Common)flowToDelete, LACTestFlow.__k_Id_ID), (exprNode)new valueNode(flowId), 18), (Common)flowToDelete);
+								PredefinedFunctions.Where(PredefinedFunctions.newBinNode(PredefinedFunctions.newFieldExpr(flowToDelete, LACTestFlow.__k_Id_ID), new valueNode(flowId), 18), flowToDelete);
 								((Common)flowToDelete).DeleteAll();
 								PredefinedFunctions.ttscommit();
 								object[] _params = new object[2];
@@ -309,43 +309,43 @@ namespace Dynamics.AX.Application
 
 									LACTestFlow flowToUpdate = new LACTestFlow();
 									flowToUpdate.UpdateStart();
-									PredefinedFunctions.Where((exprNode)new valueNode(newFlowId), (Common)flowToUpdate);
+									PredefinedFunctions.Where(new valueNode(newFlowId), flowToUpdate);
 
 									flowToUpdate.UpdateField(LACTestFlow.__k_Id_ID);
-									PredefinedFunctions.Where((exprNode)PredefinedFunctions.newBinNode((exprNode)PredefinedFunctions.newFieldExpr((Common)flowToUpdate, LACTestFlow.__k_Id_ID), (exprNode)new valueNode(flowId), 18), (Common)flowToUpdate);
+									PredefinedFunctions.Where(PredefinedFunctions.newBinNode(PredefinedFunctions.newFieldExpr(flowToUpdate, LACTestFlow.__k_Id_ID), new valueNode(flowId), 18), flowToUpdate);
 									((Common)flowToUpdate).UpdateAll();
 
 									LACTestFlowItem flowItemToUpdate = new LACTestFlowItem();
 									flowItemToUpdate.UpdateStart();
-									PredefinedFunctions.Where((exprNode)new valueNode(newFlowId), (Common)flowItemToUpdate);
+									PredefinedFunctions.Where(new valueNode(newFlowId), flowItemToUpdate);
 									flowItemToUpdate.UpdateField(LACTestFlowItem.__k_FlowId_ID);
-									PredefinedFunctions.Where((exprNode)PredefinedFunctions.newBinNode((exprNode)PredefinedFunctions.newFieldExpr((Common)flowItemToUpdate, LACTestFlowItem.__k_FlowId_ID), (exprNode)new valueNode(flowId), 18), (Common)flowItemToUpdate);
+									PredefinedFunctions.Where(PredefinedFunctions.newBinNode(PredefinedFunctions.newFieldExpr(flowItemToUpdate, LACTestFlowItem.__k_FlowId_ID), new valueNode(flowId), 18), flowItemToUpdate);
 									((Common)flowItemToUpdate).UpdateAll();
 
 									LACTestFlowExecution flowExecutionToUpdate = new LACTestFlowExecution();
 									flowExecutionToUpdate.UpdateStart();
-									PredefinedFunctions.Where((exprNode)new valueNode(newFlowId), (Common)flowExecutionToUpdate);
+									PredefinedFunctions.Where(new valueNode(newFlowId), flowExecutionToUpdate);
 									flowExecutionToUpdate.UpdateField(LACTestFlowExecution.__k_FlowId_ID);
-									PredefinedFunctions.Where((exprNode)PredefinedFunctions.newBinNode((exprNode)PredefinedFunctions.newFieldExpr((Common)flowExecutionToUpdate, LACTestFlowExecution.__k_FlowId_ID), (exprNode)new valueNode(flowId), 18), (Common)flowExecutionToUpdate);
+									PredefinedFunctions.Where(PredefinedFunctions.newBinNode(PredefinedFunctions.newFieldExpr(flowExecutionToUpdate, LACTestFlowExecution.__k_FlowId_ID), new valueNode(flowId), 18), flowExecutionToUpdate);
 									((Common)flowExecutionToUpdate).UpdateAll();
 
 									LACTestExecution testExecutionToUpdate = new LACTestExecution();
 									testExecutionToUpdate.UpdateStart();
-									PredefinedFunctions.Where((exprNode)new valueNode(newFlowId), (Common)testExecutionToUpdate);
+									PredefinedFunctions.Where(new valueNode(newFlowId), testExecutionToUpdate);
 									testExecutionToUpdate.UpdateField(LACTestExecution.__k_FlowId_ID);
-									PredefinedFunctions.Where((exprNode)PredefinedFunctions.newBinNode((exprNode)PredefinedFunctions.newFieldExpr((Common)testExecutionToUpdate, LACTestExecution.__k_FlowId_ID), (exprNode)new valueNode(flowId), 18), (Common)testExecutionToUpdate);
+									PredefinedFunctions.Where(PredefinedFunctions.newBinNode(PredefinedFunctions.newFieldExpr(testExecutionToUpdate, LACTestExecution.__k_FlowId_ID), new valueNode(flowId), 18), testExecutionToUpdate);
 									((Common)testExecutionToUpdate).UpdateAll();
 
 									LACTestPlanLine testPlanLineToUpdate = new LACTestPlanLine();
 									testPlanLineToUpdate.UpdateStart();
-									PredefinedFunctions.Where((exprNode)new valueNode(newFlowId), (Common)testPlanLineToUpdate);
+									PredefinedFunctions.Where(new valueNode(newFlowId), testPlanLineToUpdate);
 
 									testPlanLineToUpdate.UpdateField(LACTestPlanLine.__k_TestFlowId_ID);
-									binNode sameTestFlowNode = PredefinedFunctions.newBinNode((exprNode)PredefinedFunctions.newFieldExpr((Common)testPlanLineToUpdate, LACTestPlanLine.__k_TestFlowId_ID), (exprNode)new valueNode(flowId), 18);
+									binNode sameTestFlowNode = PredefinedFunctions.newBinNode(PredefinedFunctions.newFieldExpr(testPlanLineToUpdate, LACTestPlanLine.__k_TestFlowId_ID), new valueNode(flowId), 18);
 									// Plan lines are re-pointed only when their type is FlowTest,
 									// so lines of other types that hold the same value are left as
 									// they are.
-									PredefinedFunctions.Where((exprNode)PredefinedFunctions.newBinNode((exprNode)sameTestFlowNode, (exprNode)PredefinedFunctions.newBinNode((exprNode)PredefinedFunctions.newFieldExpr((Common)testPlanLineToUpdate, LACTestPlanLine.__k_Type_ID), (exprNode)new valueNode((int)Dynamics.AX.Application.ExtensibleEnumValues.LACTestPlanLineType_Values.FlowTest), 18), 13), (Common)testPlanLineToUpdate);
+									PredefinedFunctions.Where(PredefinedFunctions.newBinNode(sameTestFlowNode, PredefinedFunctions.newBinNode(PredefinedFunctions.newFieldExpr(testPlanLineToUpdate, LACTestPlanLine.__k_Type_ID), new valueNode((int)Dynamics.AX.Application.ExtensibleEnumValues.LACTestPlanLineType_Values.FlowTest), 18), 13), testPlanLineToUpdate);
 									((Common)testPlanLineToUpdate).UpdateAll();
 
 									PredefinedFunctions.ttscommit();
