@@ -419,13 +419,13 @@ namespace Dynamics.AX.Application
 		[global::System.Runtime.CompilerServices.SpecialName]
 		public static Stack<int> getMainChainState()
 		{
-			return (Stack<int>)XppSessionStaticVariableHelper.GetObjectInSession(XppSessionStaticVariableHelper.GetKey((long)typeof(LACCustomScript_LACTestFlowDuplicateFix).TypeHandle.Value, 1));
+			return (Stack<int>)XppSessionStaticVariableHelper.GetObjectInSession(XppSessionStaticVariableHelper.GetKey(typeof(LACCustomScript_LACTestFlowDuplicateFix).TypeHandle.Value, 1));
 		}
 
 		[global::System.Runtime.CompilerServices.SpecialName]
 		public static void setMainChainState(Stack<int> _par)
 		{
-			XppSessionStaticVariableHelper.SetObjectInSession(XppSessionStaticVariableHelper.GetKey((long)typeof(LACCustomScript_LACTestFlowDuplicateFix).TypeHandle.Value, 1), (object)_par);
+			XppSessionStaticVariableHelper.SetObjectInSession(XppSessionStaticVariableHelper.GetKey(typeof(LACCustomScript_LACTestFlowDuplicateFix).TypeHandle.Value, 1), _par);
 		}
 
 		[global::System.Diagnostics.DebuggerBrowsable(global::System.Diagnostics.DebuggerBrowsableState.RootHidden)]
